@@ -1,0 +1,451 @@
+using System;
+using System.Threading;
+using System.Drawing;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using SigObj;
+using Microsoft.Win32;
+using System.Resources;
+using System.Reflection;
+
+namespace SigCtl
+{
+  [Guid("9F2FAE8A-8091-4855-85F6-A44905370829")]
+  [ComVisible(true)] 
+  public class SigCtlUC : System.Windows.Forms.UserControl, IObjectSafety
+  {
+    #region Define Variable
+
+    private SigObj.Data _Signature = new SigObj.Data();
+
+    private string _outputfilename = "";
+    private string _mimeType = "image/bmp";
+    private int _dimensionX;
+    private int _dimensionY;
+    private int _inkBackground;
+
+    private int _paddingX;
+    private int _paddingY;
+
+    private int _BackColor = System.Drawing.ColorTranslator.ToOle(System.Drawing.SystemColors.Window);
+    private int _BackStyle;
+    private int _BorderColor = System.Drawing.ColorTranslator.ToOle(System.Drawing.SystemColors.WindowFrame);
+    private int _BorderStyle;
+    private bool _BorderVisible = true;
+    private int _BorderWidth = 1;
+    private string _Caption = "";
+    private short _CtlPadding = 2;
+    private SigObj.Data.DisplayMode _DisplayMode;
+    private int _ForeColor = System.Drawing.ColorTranslator.ToOle(System.Drawing.SystemColors.WindowText);
+    private int _InkColor = System.Drawing.ColorTranslator.ToOle(System.Drawing.SystemColors.WindowText);
+    private float _InkWidth = 1;
+    private string _InputData = "";
+    private string _InutSignature = "";
+    private string _InputWho = "";
+    private string _InputWhy = "";
+    private SigObj.Data.ShowText _ShowWhen;
+    private SigObj.Data.ShowText _ShowWho;
+    private SigObj.Data.ShowText _ShowWhy;
+    private string _WhenFormat = "F";
+    private short _Zoom = 100;
+
+    private bool _autoCancel;
+    private int _intervalTime;
+
+    private bool driver = true;
+    private bool withMouse = true;
+
+    private SigForm sf=null;
+    private static Mutex _mutex = null;
+    private delegate int taggetDevicestatus(uint nIndex, ref bool lpOutput);
+    private taggetDevicestatus getDevicestatus = null;
+
+    private System.ComponentModel.IContainer components = null;
+    #endregion
+
+    public SigCtlUC()
+    {
+      InitializeComponent();
+    }
+
+    public void GetInterfaceSafetyOptions(int riid, out int pdwSupportedOptions, out int pdwEnabledOptions)
+    {
+      pdwSupportedOptions = IObjectSafetyEnums.INTERFACESAFE_FOR_UNTRUSTED_CALLER |
+          IObjectSafetyEnums.INTERFACESAFE_FOR_UNTRUSTED_DATA;
+      pdwEnabledOptions = IObjectSafetyEnums.INTERFACESAFE_FOR_UNTRUSTED_CALLER |
+          IObjectSafetyEnums.INTERFACESAFE_FOR_UNTRUSTED_DATA;
+    }
+
+    public void SetInterfaceSafetyOptions(int riid, int pdwSupportedOptions, int pdwEnabledOptions)
+    {
+    }
+
+    #region "Property"
+
+    public void AboutBox()
+    {
+      SigCtlAboutBox About = new SigCtlAboutBox();
+      About.Show();
+    }
+
+    // return a capture result
+    public SigObj.Data.CaptureResult CaptureData(string Who, string Why, SigObj.Hash hash)
+    //數位簽名
+    {
+      this._Signature.Who = Who;
+      this._Signature.Why = Why;
+      _Signature.HashString = hash.HashString; 
+
+      int hModule = DLLWrapper.LoadLibrary(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\VIEW_SIGN.dll");
+      if (hModule == 0)
+      {
+        System.Windows.Forms.MessageBox.Show("DLL not found!!!, startup path = " + System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location));
+        return SigObj.Data.CaptureResult.Fail;
+      }
+      getDevicestatus = DLLWrapper.GetFunctionAddress(hModule, "getDeviceInfo", typeof(taggetDevicestatus)) as taggetDevicestatus;
+      if (getDevicestatus == null)
+      {
+          return SigObj.Data.CaptureResult.Fail;
+      }
+
+      bool eOutput2 = false;
+      getDevicestatus(1, ref eOutput2);
+      if (eOutput2 == false)
+      {
+        _Signature.Clear();
+        this.Refresh();
+        //允許不同人同時使用-----------------------------------------------------
+        bool createNew = true;
+        _mutex = new Mutex(true, "SigForm", out createNew);
+
+        if (!createNew)
+        {
+          _mutex.Close();
+          _mutex = null;
+          System.Windows.Forms.MessageBox.Show("請先結束上一個簽名動作!");
+          return SigObj.Data.CaptureResult.Fail;
+        }
+
+        sf = new SigForm();
+        sf.Signature = this._Signature;
+        ShowWhen = SigObj.Data.ShowText.ShStrOn;
+        ShowWho = SigObj.Data.ShowText.ShStrOn;
+        ShowWhy = SigObj.Data.ShowText.ShStrOn;
+        InputWho = _Signature.Who;
+        InputWhy = _Signature.Why;
+
+        if (dimensionX == 0) dimensionX = this.Width;
+        if (dimensionY == 0) dimensionY = this.Height;
+        if (mimeType == "") mimeType = "image/tiff";
+        if (inkBackground == 0) inkBackground = 0xFFFFFF;
+        if (InkColor == 0) InkColor = 0x000000;
+        sf.SigCtl = this;
+        sf.module = hModule;
+        sf.WithDriver = driver;
+        sf.WithMouse = withMouse;
+        if (_autoCancel)
+        {
+          sf.intervalTime = _intervalTime;
+        }
+        sf.WindowState = FormWindowState.Maximized;
+
+        int _left = 0;
+        int _width = 0;
+        int _height = 0;
+
+        Screen[] sc;
+        sc = Screen.AllScreens;
+
+        _width = sc[0].WorkingArea.Width;
+        _height = sc[0].WorkingArea.Height;
+
+        foreach (Screen sci in sc)
+        {
+          if (_left < sci.WorkingArea.Left)
+          {
+            _left = sci.WorkingArea.Left;
+            _width = sci.WorkingArea.Width;
+            _height = sci.WorkingArea.Height;
+          }
+        }
+        sf.Left = _left;
+        sf.FormWidth = _width;
+        sf.FormHeight = _height;
+        //----------------------------------------
+
+        sf.ShowInTaskbar = !sf.ShowInTaskbar;
+        sf.ShowDialog();
+        if (sf.DialogResult == DialogResult.OK)
+        {
+          _mutex.Close();
+          _mutex = null;
+          return SigObj.Data.CaptureResult.OK;
+        }
+        else if (sf.DialogResult == DialogResult.Cancel)
+        {
+          _mutex.Close();
+          _mutex = null;
+          return SigObj.Data.CaptureResult.Cancel;
+        }
+        else
+        {
+          return SigObj.Data.CaptureResult.Fail;
+        }
+      }
+      else
+      {
+        return SigObj.Data.CaptureResult.Fail;
+      }
+    }
+
+    public string getDecodeSigText()
+    {
+      string SigText = "";
+      byte[] ba = _Signature.Decompress(_Signature.SigData);
+      SigText = Convert.ToBase64String(ba);
+      return SigText;
+    }
+
+    public bool Driver
+    {
+      get { return driver; }
+      set { driver = value; }
+    }
+
+    public bool WithMouse
+    {
+      get { return withMouse; }
+      set { withMouse = value; }
+    }
+
+    public string outputfilename
+    {
+      get { return _outputfilename; }
+      set { _outputfilename = value; }
+    }
+
+    public int dimensionX
+    {
+      get { return _dimensionX; }
+      set { _dimensionX = value; }
+    }
+    public int dimensionY
+    {
+      get { return _dimensionY; }
+      set { _dimensionY = value; }
+    }
+    public string mimeType
+    {
+      get { return _mimeType; }
+      set { _mimeType = value.ToLower(); }
+    }
+    public int inkBackground
+    {
+      get { return _inkBackground; }
+      set { _inkBackground = value; }
+    }
+    public int paddingX
+    {
+      get { return _paddingX; }
+      set { _paddingX = value; }
+    }
+    public int paddingY
+    {
+      get { return _paddingY; }
+      set { _paddingY = value; }
+    }
+
+    public int BackColor
+    {
+      get { return this._BackColor; }
+      set { this._BackColor = value; }
+    }
+
+    public int BackStyle
+    {
+      get { return this._BackStyle; }
+      set { this._BackStyle = value; }
+    }
+
+    public int BorderColor
+    {
+      get { return this._BorderColor; }
+      set { this._BorderColor = value; }
+    }
+
+    public int BorderStyle
+    {
+      get { return this._BorderStyle; }
+      set { this._BorderStyle = value; }
+    }
+
+    public bool BorderVisible
+    {
+      get { return this._BorderVisible; }
+      set { this._BorderVisible = value; }
+    }
+
+    public int BorderWidth
+    {
+      get { return this._BorderWidth; }
+      set { this._BorderWidth = value; }
+    }
+
+    public string Caption
+    {
+      get { return this._Caption; }
+      set { this._Caption = value; }
+    }
+
+    public short CtlPadding
+    {
+      get { return this._CtlPadding; }
+      set { this._CtlPadding = value; }
+    }
+
+    public SigObj.Data.DisplayMode DisplayMode
+    {
+      get { return this._DisplayMode; }
+      set { this._DisplayMode = value; }
+    }
+
+    public int ForeColor
+    {
+      get { return this._ForeColor; }
+      set { this._ForeColor = value; }
+    }
+
+    public int InkColor
+    {
+      get { return this._InkColor; }
+      set { this._InkColor = value; }
+    }
+
+    public float InkWidth
+    {
+      get { return this._InkWidth; }
+      set
+      {
+        float _w = value;
+        if (value >= 2) _w = 2;
+        if (value <= .7) _w = .7F;
+        this._InkWidth = _w;
+      }
+    }
+
+    public string InputData
+    {
+      get { return this._InputData; }
+      set { this._InputData = value; }
+    }
+
+    public string InutSignature
+    {
+      get { return this._InutSignature; }
+      set { this._InutSignature = value; }
+    }
+
+    public string InputWho
+    {
+      get { return this._InputWho; }
+      set { this._InputWho = value; }
+    }
+
+    public string InputWhy
+    {
+      get { return this._InputWhy; }
+      set { this._InputWhy = value; }
+    }
+
+    public SigObj.Data.ShowText ShowWhen
+    {
+      get { return this._ShowWhen; }
+      set { this._ShowWhen = value; }
+    }
+
+    public SigObj.Data.ShowText ShowWho
+    {
+      get { return this._ShowWho; }
+      set { this._ShowWho = value; }
+    }
+
+    public SigObj.Data.ShowText ShowWhy
+    {
+      get { return this._ShowWhy; }
+      set { this._ShowWhy = value; }
+    }
+
+    public SigObj.Data Signature
+    {
+      get { return this._Signature; }
+      set { this._Signature = value; }
+    }
+
+    public string WhenFormat
+    {
+      get { return this._WhenFormat; }
+      set { this._WhenFormat = value; }
+    }
+
+    public short Zoom
+    {
+      get { return this._Zoom; }
+      set { this._Zoom = value; }
+    }
+
+    public bool AutoCancel
+    {
+      get { return this._autoCancel; }
+      set { this._autoCancel = value; }
+    }
+    
+    public int IntervalTime
+    {
+      get { return this._intervalTime; }
+      set { this._intervalTime = value; }
+    }
+    #endregion
+    private void SigCtlUC_Paint(object sender, PaintEventArgs e)
+    {
+      if (_Signature.SigText != "")
+      {
+        string[] SStemp = _Signature.SigText.Split(new string[] { "[hash]" }, System.StringSplitOptions.None);
+        if (SStemp.Length > 1)
+        {
+          _Signature.HashString = SStemp[1];
+        }
+        else
+        {
+          _Signature.HashString = "";
+        }
+       
+        _Signature.SigData = System.Convert.FromBase64String(_Signature.Decrypt(SStemp[0], _Signature.strKey));
+        MemoryStream m1 = new MemoryStream(_Signature.Decompress(_Signature.SigData));
+        System.Drawing.Image p_Image = Image.FromStream(m1);
+        e.Graphics.DrawImage(p_Image, 0, 0);
+      }
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+      if (disposing && (components != null))
+      {
+        components.Dispose();
+      }
+      base.Dispose(disposing);
+    }
+
+    private void InitializeComponent()
+    {
+      this.SuspendLayout();
+      this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 12F);
+      this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+      this.AutoScroll = true;
+      this.Name = "SigCtlUC";
+      this.Size = new System.Drawing.Size(227, 132);
+      this.Paint += new System.Windows.Forms.PaintEventHandler(this.SigCtlUC_Paint);
+      this.ResumeLayout(false);
+    }
+  }
+}
