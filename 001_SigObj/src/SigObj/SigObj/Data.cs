@@ -341,11 +341,11 @@ namespace SigObj
                     penWidth = (time / 200) + 1;
                     penWidth = penWidth * dimensionX / szRef.Width + 1;
                     p = new Pen(ColorTranslator.FromOle(inkColor), penWidth);
-                    g.DrawLines(p, ps);
                     ps[0] = ps[1];
                     ps[1] = ps[2];
                     ps[2].X = lx;
                     ps[2].Y = ly;
+                    g.DrawLines(p, ps);
                 }
                 else
                 {
@@ -433,7 +433,7 @@ namespace SigObj
                     Data.Save(ms, ImageFormat.Tiff);
                 }
                 byte[] bb = ms.ToArray();
-                String base64String = Convert.ToBase64String(bb);
+                String base64String = Encrypt(Convert.ToBase64String(Compress(bb)), strKey) + "[hash]" + _HashString;
                 if (_SigText == base64String)
                 {
                     return ReadEncodedBitmapResult.ReadEncodedBitmapOK;
@@ -450,7 +450,7 @@ namespace SigObj
             {
                 return ReadEncodedBitmapResult.ReadEncodedBitmapNotImage;
             }
-            String base64String = Convert.ToBase64String(Data);
+            String base64String = Encrypt(Convert.ToBase64String(Compress(Data)), strKey) + "[hash]" + _HashString;
             if (_SigText == base64String)
             {
                 return ReadEncodedBitmapResult.ReadEncodedBitmapOK;

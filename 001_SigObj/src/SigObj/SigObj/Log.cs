@@ -10,7 +10,7 @@ namespace SigObj
         private const string COPIED_LOG_FILE_NAME =  @"c:\viewsoniclog\activeX.log.1";
         private const Int32 MAX_LOG_FILE_SIZE = (1 * 1024 * 1024);  // 1M
 
-        private void CheckLogSize()
+        private static void CheckLogSize()
         {
             try
             {
@@ -18,6 +18,7 @@ namespace SigObj
                 if (logFile.Length >= MAX_LOG_FILE_SIZE)
                 {
                     File.Copy(LOG_FILE_NAME, COPIED_LOG_FILE_NAME, true);
+                    File.Delete(LOG_FILE_NAME);
                 }
             }
             catch
@@ -34,6 +35,7 @@ namespace SigObj
                 {
                     Directory.CreateDirectory(LOG_FOLDER);
                 }
+                CheckLogSize();
                 using (StreamWriter sw = new StreamWriter(LOG_FILE_NAME, true))
                 {
                     sw.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + log_str);
