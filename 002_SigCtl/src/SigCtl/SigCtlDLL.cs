@@ -52,24 +52,24 @@ namespace SigCtl
     // Note: System.IntPtr should be used in place of relying on the underlying type of the HANDLE.
 
     [DllImport("Kernel32", EntryPoint = "LoadLibrary")]
-    public static extern int LoadLibrary(string funcname);
+    public static extern IntPtr LoadLibrary(string funcname);
 
     [DllImport("Kernel32", EntryPoint = "GetProcAddress")]
-    public static extern int GetProcAddress(int handle, string funcname);
+    public static extern IntPtr GetProcAddress(IntPtr handle, string funcname);
 
     [DllImport("Kernel32", EntryPoint = "FreeLibrary")]
-    public static extern int FreeLibrary(int handle);
+    public static extern int FreeLibrary(IntPtr handle);
 
-    public static Delegate GetFunctionAddress(int dllModule, string functionName, System.Type t)
+    public static Delegate GetFunctionAddress(IntPtr dllModule, string functionName, System.Type t)
     {//handle: 方法記憶體位置,functionName: 方法名稱,Type t: 回傳type
-      int procAddress = GetProcAddress(dllModule, functionName); //取得說明的location
-      if (procAddress == 0)
+      IntPtr procAddress = GetProcAddress(dllModule, functionName); //取得說明的location
+      if (procAddress == IntPtr.Zero)
       {
         return null;
       }
       else
       {
-        return Marshal.GetDelegateForFunctionPointer(new IntPtr(procAddress), t);
+        return Marshal.GetDelegateForFunctionPointer(procAddress, t);
       }
     }
 

@@ -97,16 +97,16 @@ namespace SigCtl
       this._Signature.Why = Why;
       _Signature.HashString = hash.HashString; 
 
-      int hModule = DLLWrapper.LoadLibrary(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\VIEW_SIGN.dll");
-      if (hModule == 0)
+      IntPtr hModule = DLLWrapper.LoadLibrary(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\VIEW_SIGN.dll");
+      if (hModule == IntPtr.Zero)
       {
         System.Windows.Forms.MessageBox.Show("DLL not found!!!, startup path = " + System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location));
-        return SigObj.Data.CaptureResult.Fail;
+        return SigObj.Data.CaptureResult.CaptureError;
       }
       getDevicestatus = DLLWrapper.GetFunctionAddress(hModule, "getDeviceInfo", typeof(taggetDevicestatus)) as taggetDevicestatus;
       if (getDevicestatus == null)
       {
-          return SigObj.Data.CaptureResult.Fail;
+          return SigObj.Data.CaptureResult.CaptureError;
       }
 
       bool eOutput2 = false;
@@ -124,14 +124,14 @@ namespace SigCtl
           _mutex.Close();
           _mutex = null;
           System.Windows.Forms.MessageBox.Show("請先結束上一個簽名動作!");
-          return SigObj.Data.CaptureResult.Fail;
+          return SigObj.Data.CaptureResult.CaptureError;
         }
 
         sf = new SigForm();
         sf.Signature = this._Signature;
-        ShowWhen = SigObj.Data.ShowText.ShStrOn;
-        ShowWho = SigObj.Data.ShowText.ShStrOn;
-        ShowWhy = SigObj.Data.ShowText.ShStrOn;
+        ShowWhen = SigObj.Data.ShowText.TxtShowLeft;
+        ShowWho = SigObj.Data.ShowText.TxtShowLeft;
+        ShowWhy = SigObj.Data.ShowText.TxtShowLeft;
         InputWho = _Signature.Who;
         InputWhy = _Signature.Why;
 
@@ -178,24 +178,26 @@ namespace SigCtl
         sf.ShowDialog();
         if (sf.DialogResult == DialogResult.OK)
         {
+          _mutex.ReleaseMutex();
           _mutex.Close();
           _mutex = null;
-          return SigObj.Data.CaptureResult.OK;
+          return SigObj.Data.CaptureResult.CaptureOK;
         }
         else if (sf.DialogResult == DialogResult.Cancel)
         {
+          _mutex.ReleaseMutex();
           _mutex.Close();
           _mutex = null;
-          return SigObj.Data.CaptureResult.Cancel;
+          return SigObj.Data.CaptureResult.CaptureCancel;
         }
         else
         {
-          return SigObj.Data.CaptureResult.Fail;
+          return SigObj.Data.CaptureResult.CaptureError;
         }
       }
       else
       {
-        return SigObj.Data.CaptureResult.Fail;
+        return SigObj.Data.CaptureResult.CaptureError;
       }
     }
 
