@@ -2,6 +2,8 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using SigObj;
 using Xunit;
@@ -35,6 +37,7 @@ public class SigObjTests
     string cipher = data.Encrypt("Alice signs", data.strKey);
     Assert.NotEqual("Alice signs", cipher);
     Assert.Equal("Alice signs", data.Decrypt(cipher, data.strKey));
+    Assert.False(typeof(Data).GetProperty("strKey").GetCustomAttribute<ComVisibleAttribute>().Value);
 
     byte[] raw = Encoding.ASCII.GetBytes(new string('a', 1000));
     byte[] packed = data.Compress(raw);
@@ -49,8 +52,11 @@ public class SigObjTests
     Assert.Equal("[\"10,50,600\",\"190,50,600\",\"190,50,0\"]", data.RowData);
     data.ExtraData("a", "1");
     Assert.Equal("a=1;b=2", data.ExtraData("b", "2"));
+    Assert.False(data.IsCaptured);
     data.Picture(200, 100, "image/bmp", 1, 0, 0xFFFFFF, 0, 0, 200, 100);
+    Assert.True(data.IsCaptured);
     data.Clear();
+    Assert.False(data.IsCaptured);
     Assert.Equal("[]", data.RowData);
     Assert.Equal("", data.SigText);
     Assert.Null(data.SigData);
@@ -129,6 +135,8 @@ public class SigObjTests
     new Bitmap(200, 100).Save(other, ImageFormat.Png);
     Assert.Equal(Data.ReadEncodedBitmapResult.ReadEncodedBitmapSigDataNotFound, data.ReadEncodeBitmap(other.ToArray()));
     Assert.Equal(Data.ReadEncodedBitmapResult.ReadEncodedBitmapSigDataNotFound, data.ReadEncodeBitmap(Image.FromStream(other)));
+    File.WriteAllBytes(file, other.ToArray());
+    Assert.Equal(Data.ReadEncodedBitmapResult.ReadEncodedBitmapSigDataNotFound, data.ReadEncodeBitmap(file));
     Assert.Equal(Data.ReadEncodedBitmapResult.ReadEncodedBitmapNotImage, data.ReadEncodeBitmap((Image)null));
   }
 
@@ -146,11 +154,16 @@ public class SigObjTests
   }
 
   [Fact]
-  public void DataIsSafeForUntrustedCallersAndData()
+  public void DataAndControlAreNotSafeForUntrustedCallersOrData()
   {
-    int supported, enabled;
-    new Data().GetInterfaceSafetyOptions(0, out supported, out enabled);
-    Assert.Equal(3, supported);
-    Assert.Equal(3, enabled);
+    foreach (IObjectSafety safety in new IObjectSafety[] { new Data(), new SigCtl.SigCtlUC() })
+    {
+      int supported, enabled;
+      safety.GetInterfaceSafetyOptions(0, out supported, out enabled);
+      Assert.Equal(0, supported);
+      Assert.Equal(0, enabled);
+      Assert.Throws<COMException>(() => safety.SetInterfaceSafetyOptions(0, 3, 3));
+      safety.SetInterfaceSafetyOptions(0, 3, 0);
+    }
   }
 }

@@ -71,14 +71,15 @@ namespace SigCtl
 
     public void GetInterfaceSafetyOptions(int riid, out int pdwSupportedOptions, out int pdwEnabledOptions)
     {
-      pdwSupportedOptions = IObjectSafetyEnums.INTERFACESAFE_FOR_UNTRUSTED_CALLER |
-          IObjectSafetyEnums.INTERFACESAFE_FOR_UNTRUSTED_DATA;
-      pdwEnabledOptions = IObjectSafetyEnums.INTERFACESAFE_FOR_UNTRUSTED_CALLER |
-          IObjectSafetyEnums.INTERFACESAFE_FOR_UNTRUSTED_DATA;
+      // it loads VIEW_SIGN.dll and writes outputfilename: not safe for untrusted callers or data
+      pdwSupportedOptions = 0;
+      pdwEnabledOptions = 0;
     }
 
     public void SetInterfaceSafetyOptions(int riid, int pdwSupportedOptions, int pdwEnabledOptions)
     {
+      if (pdwEnabledOptions != 0)
+        throw new COMException("SigCtl is not safe for untrusted callers or data", unchecked((int)0x80004005));
     }
 
     #region "Property"

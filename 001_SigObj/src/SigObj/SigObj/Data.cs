@@ -24,14 +24,18 @@ namespace SigObj
     {
         public void GetInterfaceSafetyOptions(int riid, out int pdwSupportedOptions, out int pdwEnabledOptions)
         {
-            pdwSupportedOptions = IObjectSafetyEnums.INTERFACESAFE_FOR_UNTRUSTED_CALLER | IObjectSafetyEnums.INTERFACESAFE_FOR_UNTRUSTED_DATA;
-            pdwEnabledOptions = IObjectSafetyEnums.INTERFACESAFE_FOR_UNTRUSTED_DATA | IObjectSafetyEnums.INTERFACESAFE_FOR_UNTRUSTED_CALLER;
+            // RenderBitmap writes files and ReadEncodeBitmap reads them: not safe for untrusted callers or data
+            pdwSupportedOptions = 0;
+            pdwEnabledOptions = 0;
         }
 
 
         public void SetInterfaceSafetyOptions(int riid, int pdwSupportedOptions, int pdwEnabledOptions)
         {
+            if (pdwEnabledOptions != 0)
+                throw new COMException("SigObj.Data is not safe for untrusted callers or data", unchecked((int)0x80004005));
         }
+        [ComVisible(false)]
         public string strKey { get { return _strKey; } }
         public string Encrypt(string pToEncrypt, string sKey)
         {
@@ -227,7 +231,7 @@ namespace SigObj
         }
         public int height { get { return _height; } }
         public string Ink { get { return _Ink; } set { _Ink = value; } }
-        string _strKey = "CHANGEME";
+        string _strKey = System.Configuration.ConfigurationManager.AppSettings["SigObj.strKey"] ?? "CHANGEME";
         private bool _CrossedOut;
         private int _height;
         List<string> _RowData = new List<string>();
@@ -236,7 +240,7 @@ namespace SigObj
         string _ExtraData = "";
         string _Ink;
         public bool IsCaptured { get { return _IsCaptured; } }
-        bool _IsCaptured = true;
+        bool _IsCaptured = false;
         byte[] _SigData;
         string _SigText = "";
         public byte[] SigData { get { return _SigData; } set { _SigData = value; } }
@@ -279,6 +283,7 @@ namespace SigObj
             _RowData.Clear();
             _SigData = null;
             _SigText = "";
+            _IsCaptured = false;
         }
 
         private Bitmap RenderPic(int dimensionX, int dimensionY, string mimeType,
@@ -404,7 +409,7 @@ namespace SigObj
             {
                 if (File.Exists(Data))
                 {
-                    return ReadEncodedBitmapResult.ReadEncodedBitmapOK;
+                    return ReadEncodeBitmap(File.ReadAllBytes(Data));
                 }
                 return ReadEncodedBitmapResult.ReadEncodedBitmapFileNotFound;
             }
