@@ -56,7 +56,6 @@ namespace SigObj
             {
                 ret.AppendFormat("{0:X2}", b);
             }
-            ret.ToString();
             return ret.ToString();
         }
 
@@ -68,8 +67,7 @@ namespace SigObj
             byte[] inputByteArray = new byte[pToDecrypt.Length / 2];
             for (int x = 0; x < pToDecrypt.Length / 2; x++)
             {
-                int i = (Convert.ToInt32(pToDecrypt.Substring(x * 2, 2), 16));
-                inputByteArray[x] = (byte)i;
+                inputByteArray[x] = Convert.ToByte(pToDecrypt.Substring(x * 2, 2), 16);
             }
             //Build the encryption key
             des.Key = ASCIIEncoding.ASCII.GetBytes(sKey);
@@ -83,7 +81,6 @@ namespace SigObj
             CryptoStreamMode.Write);
             cs.Write(inputByteArray, 0, inputByteArray.Length);
             cs.FlushFinalBlock();
-            StringBuilder ret = new StringBuilder();
             return Encoding.Default.GetString(ms.ToArray());
         }
 
@@ -268,8 +265,7 @@ namespace SigObj
         {
             if (_HashString.Length <= 0)
                 return SignedData.DataNoHash;
-            StringComparer stringComparer = StringComparer.OrdinalIgnoreCase;
-            if (stringComparer.Compare(_HashString, hash.HashString) == 0)
+            if (StringComparer.OrdinalIgnoreCase.Compare(_HashString, hash.HashString) == 0)
                 return SignedData.DataGood;
             else
             {
@@ -318,10 +314,10 @@ namespace SigObj
             List<string> rowData = new List<string>(_RowData);
             foreach (string s in rowData)
             {
-                string[] temp = s.Split(',');
+                string[] point = s.Split(',');
                 int penWidth = 1;
-                int lx = Convert.ToInt32(temp[0]);
-                int ly = Convert.ToInt32(temp[1]);
+                int lx = Convert.ToInt32(point[0]);
+                int ly = Convert.ToInt32(point[1]);
                 //Calc offset 
                 if (dScaleX > dScaleY)
                 {
@@ -334,8 +330,8 @@ namespace SigObj
                     ly = (int)(ly * dScaleX) + (int)(dimensionY - szRef.Height * dScaleX) / 2;
                 }
 
-                int time = Convert.ToInt32(temp[2]);
-                if (time > 0)
+                int pressure = Convert.ToInt32(point[2]);
+                if (pressure > 0)
                 {
                     if (start)
                     {
@@ -343,7 +339,7 @@ namespace SigObj
                         ps[0].X = ps[1].X = ps[2].X = lx;
                         ps[0].Y = ps[1].Y = ps[2].Y = ly;
                     }
-                    penWidth = (time / 200) + 1;
+                    penWidth = (pressure / 200) + 1;
                     penWidth = penWidth * dimensionX / szRef.Width + 1;
                     p = new Pen(ColorTranslator.FromOle(inkColor), penWidth);
                     ps[0] = ps[1];
@@ -369,28 +365,25 @@ namespace SigObj
             switch (mimeType)
             {
                 case "image/tiff":
-                    MemoryStream ms2 = new MemoryStream();
-                    bmp.Save(ms2, ImageFormat.Tiff);
-                    byte[] bb2 = ms2.ToArray();
-                    byte[] Image2 = Compress(bb2);
-                    _SigData = Image2;
-                    _SigText = Encrypt(Convert.ToBase64String(Image2),strKey) + "[hash]" + _HashString;
+                    MemoryStream tiffStream = new MemoryStream();
+                    bmp.Save(tiffStream, ImageFormat.Tiff);
+                    byte[] tiffData = Compress(tiffStream.ToArray());
+                    _SigData = tiffData;
+                    _SigText = Encrypt(Convert.ToBase64String(tiffData),strKey) + "[hash]" + _HashString;
                     break;
                 case "image/png":
-                    MemoryStream ms3 = new MemoryStream();
-                    bmp.Save(ms3, ImageFormat.Png);
-                    byte[] bb3 = ms3.ToArray();
-                    byte[] Image3 = Compress(bb3);
-                    _SigData = Image3;
-                    _SigText = Encrypt(Convert.ToBase64String(Image3),strKey) + "[hash]" + _HashString;
+                    MemoryStream pngStream = new MemoryStream();
+                    bmp.Save(pngStream, ImageFormat.Png);
+                    byte[] pngData = Compress(pngStream.ToArray());
+                    _SigData = pngData;
+                    _SigText = Encrypt(Convert.ToBase64String(pngData),strKey) + "[hash]" + _HashString;
                     break;
                 default:
-                    MemoryStream ms = new MemoryStream();
-                    bmp.Save(ms, ImageFormat.Bmp);
-                    byte[] bb = ms.ToArray();
-                    byte[] Image = Compress(bb);
-                    _SigData = Image;
-                    _SigText = Encrypt(Convert.ToBase64String(Image),strKey) + "[hash]" + _HashString;
+                    MemoryStream bmpStream = new MemoryStream();
+                    bmp.Save(bmpStream, ImageFormat.Bmp);
+                    byte[] bmpData = Compress(bmpStream.ToArray());
+                    _SigData = bmpData;
+                    _SigText = Encrypt(Convert.ToBase64String(bmpData),strKey) + "[hash]" + _HashString;
                     break;
             }
             _When = DateTime.UtcNow;
@@ -437,9 +430,8 @@ namespace SigObj
                 {
                     Data.Save(ms, ImageFormat.Tiff);
                 }
-                byte[] bb = ms.ToArray();
-                String base64String = Encrypt(Convert.ToBase64String(Compress(bb)), strKey) + "[hash]" + _HashString;
-                if (_SigText == base64String)
+                String sigText = Encrypt(Convert.ToBase64String(Compress(ms.ToArray())), strKey) + "[hash]" + _HashString;
+                if (_SigText == sigText)
                 {
                     return ReadEncodedBitmapResult.ReadEncodedBitmapOK;
                 }
@@ -455,8 +447,8 @@ namespace SigObj
             {
                 return ReadEncodedBitmapResult.ReadEncodedBitmapNotImage;
             }
-            String base64String = Encrypt(Convert.ToBase64String(Compress(Data)), strKey) + "[hash]" + _HashString;
-            if (_SigText == base64String)
+            String sigText = Encrypt(Convert.ToBase64String(Compress(Data)), strKey) + "[hash]" + _HashString;
+            if (_SigText == sigText)
             {
                 return ReadEncodedBitmapResult.ReadEncodedBitmapOK;
             }
@@ -473,39 +465,35 @@ namespace SigObj
             switch (mimeType)
             {
                 case "image/tiff":
-                    MemoryStream ms2 = new MemoryStream();
-                    bmp.Save(ms2, ImageFormat.Tiff);
-                    byte[] bb2 = ms2.ToArray();
-                    byte[] Image2 = Compress(bb2);
-                    _SigData = Image2;
-                    _SigText = Encrypt(Convert.ToBase64String(Image2),strKey) + "[hash]" + _HashString;
+                    MemoryStream tiffStream = new MemoryStream();
+                    bmp.Save(tiffStream, ImageFormat.Tiff);
+                    byte[] tiffData = Compress(tiffStream.ToArray());
+                    _SigData = tiffData;
+                    _SigText = Encrypt(Convert.ToBase64String(tiffData),strKey) + "[hash]" + _HashString;
                     if (outputFilename != "")
                         bmp.Save(outputFilename, ImageFormat.Tiff);
                     break;
                 case "image/png":
-                    MemoryStream ms3 = new MemoryStream();
-                    bmp.Save(ms3, ImageFormat.Png);
-                    byte[] bb3 = ms3.ToArray();
-                    byte[] Image3 = Compress(bb3);
-                    _SigData = Image3;
-                    _SigText = Encrypt(Convert.ToBase64String(Image3),strKey) + "[hash]" + _HashString;
+                    MemoryStream pngStream = new MemoryStream();
+                    bmp.Save(pngStream, ImageFormat.Png);
+                    byte[] pngData = Compress(pngStream.ToArray());
+                    _SigData = pngData;
+                    _SigText = Encrypt(Convert.ToBase64String(pngData),strKey) + "[hash]" + _HashString;
                     if (outputFilename != "")
                         bmp.Save(outputFilename, ImageFormat.Png);
                     break;
                 default:
-                    MemoryStream ms = new MemoryStream();
-                    bmp.Save(ms, ImageFormat.Bmp);
-                    byte[] bb = ms.ToArray();
-                    byte[] Image = Compress(bb);
-                    _SigData = Image;
-                    _SigText = Encrypt(Convert.ToBase64String(Image),strKey) + "[hash]" + _HashString;
+                    MemoryStream bmpStream = new MemoryStream();
+                    bmp.Save(bmpStream, ImageFormat.Bmp);
+                    byte[] bmpData = Compress(bmpStream.ToArray());
+                    _SigData = bmpData;
+                    _SigText = Encrypt(Convert.ToBase64String(bmpData),strKey) + "[hash]" + _HashString;
                     if (outputFilename != "")
                         bmp.Save(outputFilename, ImageFormat.Bmp);
                     break;
             }
             _When = DateTime.UtcNow;
             _IsCaptured = true;
-            return;
         }
 
         [ComVisible(true)]

@@ -10,9 +10,9 @@ namespace SigObj
         [ComVisible(true)]
         public void Add(object data) {
             if (_type == HashType.HashMD5 && data != null) {
-                string temp = _hash + data.ToString();
+                string input = _hash + data.ToString();
                 MD5 md5Hash = MD5.Create();
-                _hash = GetMd5Hash(md5Hash, temp);
+                _hash = GetMd5Hash(md5Hash, input);
             }
         }
         [ComVisible(true)]
@@ -25,8 +25,7 @@ namespace SigObj
             // Convert the input string to a byte array and compute the hash.
             byte[] data = System.Text.Encoding.Default.GetBytes(input);
             byte[] hash = md5Hash.ComputeHash(data);
-            string base64 = System.Convert.ToBase64String(hash);
-            return base64;
+            return System.Convert.ToBase64String(hash);
         }
         public enum HashType
         {
