@@ -35,7 +35,7 @@ namespace SigCtl
           resManager = new ResourceManager("SigCtl.Strings.Resource_en", typeof(SigCtl.Strings.Resource_en).Assembly);
         }
 
-        System.Globalization.CultureInfo ci =(System.Globalization.CultureInfo.CreateSpecificCulture(m_Language));
+        System.Globalization.CultureInfo ci = System.Globalization.CultureInfo.CreateSpecificCulture(m_Language);
         _str = resManager.GetString(str, ci);
       }
       catch
@@ -49,10 +49,8 @@ namespace SigCtl
 
   internal class DLLWrapper
   {
-    // Note: System.IntPtr should be used in place of relying on the underlying type of the HANDLE.
-
     [DllImport("Kernel32", EntryPoint = "LoadLibrary")]
-    public static extern IntPtr LoadLibrary(string funcname);
+    public static extern IntPtr LoadLibrary(string fileName);
 
     [DllImport("Kernel32", EntryPoint = "GetProcAddress")]
     public static extern IntPtr GetProcAddress(IntPtr handle, string funcname);

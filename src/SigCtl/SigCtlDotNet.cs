@@ -110,9 +110,9 @@ namespace SigCtl
           return SigObj.Data.CaptureResult.CaptureError;
       }
 
-      bool eOutput2 = false;
-      getDevicestatus(1, ref eOutput2);
-      if (eOutput2 == false)
+      bool deviceBusy = false;
+      getDevicestatus(1, ref deviceBusy);
+      if (deviceBusy == false)
       {
         _Signature.Clear();
         this.Refresh();
@@ -204,10 +204,8 @@ namespace SigCtl
 
     public string getDecodeSigText()
     {
-      string SigText = "";
       byte[] ba = _Signature.Decompress(_Signature.SigData);
-      SigText = Convert.ToBase64String(ba);
-      return SigText;
+      return Convert.ToBase64String(ba);
     }
 
     public bool Driver
@@ -413,20 +411,20 @@ namespace SigCtl
     {
       if (_Signature.SigText != "")
       {
-        string[] SStemp = _Signature.SigText.Split(new string[] { "[hash]" }, System.StringSplitOptions.None);
-        if (SStemp.Length > 1)
+        string[] parts = _Signature.SigText.Split(new string[] { "[hash]" }, System.StringSplitOptions.None);
+        if (parts.Length > 1)
         {
-          _Signature.HashString = SStemp[1];
+          _Signature.HashString = parts[1];
         }
         else
         {
           _Signature.HashString = "";
         }
        
-        _Signature.SigData = System.Convert.FromBase64String(_Signature.Decrypt(SStemp[0], _Signature.strKey));
-        MemoryStream m1 = new MemoryStream(_Signature.Decompress(_Signature.SigData));
-        System.Drawing.Image p_Image = Image.FromStream(m1);
-        e.Graphics.DrawImage(p_Image, 0, 0);
+        _Signature.SigData = System.Convert.FromBase64String(_Signature.Decrypt(parts[0], _Signature.strKey));
+        MemoryStream stream = new MemoryStream(_Signature.Decompress(_Signature.SigData));
+        Image image = Image.FromStream(stream);
+        e.Graphics.DrawImage(image, 0, 0);
       }
     }
 
