@@ -430,12 +430,7 @@ namespace SigObj
                 {
                     Data.Save(ms, ImageFormat.Tiff);
                 }
-                String sigText = Encrypt(Convert.ToBase64String(Compress(ms.ToArray())), strKey) + "[hash]" + _HashString;
-                if (_SigText == sigText)
-                {
-                    return ReadEncodedBitmapResult.ReadEncodedBitmapOK;
-                }
-                return ReadEncodedBitmapResult.ReadEncodedBitmapSigDataNotFound;
+                return ReadEncodeBitmap(ms.ToArray());
             }
             return ReadEncodedBitmapResult.ReadEncodedBitmapNotImage;
 
